@@ -3,14 +3,12 @@ using BepInEx.Configuration;
 using KSP.Api;
 using KSP.Game;
 using KSP.Messages;
-using KSP.Modding;
 using KSP.Sim.DeltaV;
 using KSP.Sim.impl;
 using KSP.UI.Flight;
 using SpaceWarp;
 using SpaceWarp.API.Assets;
 using SpaceWarp.API.Game.Extensions;
-using SpaceWarp.API.Mods;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -349,6 +347,16 @@ namespace StageInfoMod
         private GameObject stockUIStack;
         private GameObject stockUILaunchBtn;
         private ToggleExtended stockUIToggle;
+
+        // Called once by BepInEx when it adds the plug-in
+        private void Awake()
+        {
+            updateInterval = Config.Bind("General", "Update Interval", 0.5, "Seconds of game time between stage info updates");
+            twrThresholdGreen = Config.Bind("TWR", "Green Threshold", 1.2f, "A TWR above this shows green");
+            twrThresholdRed = Config.Bind("TWR", "Red Threshold", 1.0f, "A TWR below this shows red");
+
+            validGameStates = new[] { GameState.VehicleAssemblyBuilder, GameState.FlightView, GameState.Map3DView };
+        }
         
         public void Update()
         {
@@ -737,6 +745,15 @@ namespace StageInfoMod
         private void UpdateUITripPlan()
         {
 
+        }
+    }
+
+    public static class EnumExtensions
+    {
+        // The member's [Description], or its name when it has none
+        public static string Description(this Enum value)
+        {
+            return value.GetType().GetField(value.ToString())?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? value.ToString();
         }
     }
 }
