@@ -424,8 +424,8 @@ namespace StageInfoMod
             else
                 modState &= ~ModState.ValidGameState;
 
-            // InOAB is set only for Map3DView.
-            if (message.CurrentState == GameState.Map3DView)
+            // InOAB is set only for the vehicle builder.
+            if (message.CurrentState == GameState.VehicleAssemblyBuilder)
                 modState |= ModState.InOAB;
             else
                 modState &= ~ModState.InOAB;
