@@ -43,7 +43,7 @@ namespace Example
             Assembly.VesselDeltaV = Vessel.VesselDeltaV = new VesselDeltaVComponent { Ship = Assembly, StageInfo = Stages() };
             Game.OAB.Current = new ObjectAssemblyBuilder();
             Game.OAB.Current.Stats.MainAssembly = Assembly;
-            Plan("Mun", ("Kerbin Low Orbit", 3400.0), ("Mun Intercept", 860.0), ("Mun Low Orbit", 310.0));
+            Plan("Mun", Legs);
 
             Plugin = new GameObject("BepInEx_Manager").AddComponent<StageInfo>();
             Frames();
@@ -59,6 +59,9 @@ namespace Example
                 new DeltaVStageInfo(4.0, 2.0, new EngineData(0.025f, new FloatCurve((0f, 345f), (1f, 85f)))),
             };
         }
+
+        // The trip to the target's low orbit
+        public static readonly (string destination, double cost)[] Legs = { ("Kerbin Low Orbit", 3400.0), ("Mun Intercept", 860.0), ("Mun Low Orbit", 310.0) };
 
         // Sets the trip planner's target and its legs, each a destination and its cost in m/s
         public void Plan(string target, params (string destination, double cost)[] legs)

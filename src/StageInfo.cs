@@ -533,6 +533,10 @@ namespace StageInfoMod
                 // Set after SetCelestial, because that call resets altitude to sea level.
                 stage.altitude = def.Altitude;
             }
+
+            // The builder splits the stages over the trip planner's legs at their situations
+            if (modState.HasFlag(ModState.InOAB))
+                UpdateSubstages();
         }
 
         private void UpdateSubstages()
@@ -740,11 +744,23 @@ namespace StageInfoMod
             // cards.
             if (deltaVTotal != null && stages.Count > 0)
                 deltaVTotal.text = string.Format("{0:N0} m/s", stages.Where(s => !s.IsEmpty()).Select(s => !modState.HasFlag(ModState.InOAB) && s.Num == 1 ? s.Info.DeltaVActual : (s.IsAtmo() ? s.GetDVAlt() : s.Info.DeltaVinVac)).Aggregate((a, b) => a + b));
+
+            // The builder's cards show the trip plan, also when the expand toggle redraws
+            if (modState.HasFlag(ModState.InOAB))
+                UpdateUITripPlan();
         }
 
+        // Each builder card lists its stage's substages, one line each, in the order substages holds
+        // them. A card whose stage has no substage keeps its text.
         private void UpdateUITripPlan()
         {
-
+            for (int i = 2; i < stockUIStack.transform.childCount; ++i)
+            {
+                var stageSubs = substages.Where(s => s.Num == stockUIStack.transform.childCount - i).ToList();
+                var stageCardDetail = stockUIStack.transform.GetChild(i).FindChildRecursive("Stage Delta V Info")?.GetComponent<TextMeshProUGUI>();
+                if (stageCardDetail != null && stageSubs.Count > 0)
+                    stageCardDetail.text = string.Join("<br>", stageSubs.Select(s => string.Format("{0} ({1})", s.DeltaVFormatted(), s.BurnTimeFormatted())));
+            }
         }
     }
 

@@ -15,21 +15,21 @@ namespace StageInfoMod.Tests
         {
             Enter(GameState.VehicleAssemblyBuilder);
 
-            // Both fuelled stages at the home world's sea level
-            Assert.Equal("1,903 (1m 40s)", host.Builder.DeltaV(1));
+            // Both fuelled stages at the home world's sea level, short of the trip
+            Assert.Equal("<color=#E0A400>1,903</color> (1m 40s)", host.Builder.DeltaV(1));
             Assert.Equal("", host.Builder.DeltaV(2));
-            Assert.Equal("578 (1m 20s)", host.Builder.DeltaV(3));
+            Assert.Equal("<color=#E04949>578</color> (1m 20s)", host.Builder.DeltaV(3));
             Assert.Equal("2,481 m/s", host.Builder.Total.text);
 
             // The launch assembly is rebuilt upside down, then another assembly is calculated
             host.Assembly.VesselDeltaV.StageInfo = Host.Stages().AsEnumerable().Reverse().ToList();
             host.SendDeltaV(new VesselDeltaVComponent { Ship = new KSP.OAB.ObjectAssembly() });
             host.Frames();
-            Assert.Equal("1,903 (1m 40s)", host.Builder.DeltaV(1));
+            Assert.Equal("<color=#E0A400>1,903</color> (1m 40s)", host.Builder.DeltaV(1));
 
             host.SendDeltaV();
             host.Frames();
-            Assert.Equal("578 (1m 20s)", host.Builder.DeltaV(1));
+            Assert.Equal("<color=#E0A400>578</color> (1m 20s)", host.Builder.DeltaV(1));
         }
 
         [Fact]
@@ -42,6 +42,7 @@ namespace StageInfoMod.Tests
 
             Assert.Equal("        <color=#AAB2CC>Kerbin (ASL)<br>        </color><color=#0DBE2A>1.40</color> → <color=#0DBE2A>2.80</color>", host.Builder.Situation(1));
             Assert.Null(host.Builder.Situation(2));
+            Assert.Equal("<color=#E0A400>1,903</color> (1m 40s)", host.Builder.DeltaV(1));
 
             // Stage 3's next button, then its previous button, wrapping at both ends
             foreach (var (button, situation) in new[] { (1, "Kerbin (Vac)"), (1, "Mun"), (1, "Minmus"), (1, "Kerbin (ASL)"), (0, "Minmus"), (0, "Mun"), (0, "Kerbin (Vac)") })
@@ -50,7 +51,7 @@ namespace StageInfoMod.Tests
                 host.Frames();
                 Assert.Contains(">" + situation + "<br>", host.Builder.Situation(3));
             }
-            Assert.Equal("2,345 (1m 20s)", host.Builder.DeltaV(3));
+            Assert.Equal("4,248 m/s", host.Builder.Total.text);
 
             // A new calculation rebuilds the stages and keeps the choice
             Enter(GameState.VehicleAssemblyBuilder);

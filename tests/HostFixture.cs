@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Example;
 using KSP.Game;
+using KSP.Sim.DeltaV;
 using Xunit;
 
 namespace StageInfoMod.Tests
@@ -31,10 +33,12 @@ namespace StageInfoMod.Tests
 
         protected HostTests(HostFixture fixture) { host = fixture.Host; }
 
-        // Enters a view with a fresh copy of the example's vessel and a delta-v calculation for it
-        protected void Enter(GameState state)
+        // Enters a view with the example's trip, a fresh copy of its vessel (or these stages) and a
+        // delta-v calculation for it
+        protected void Enter(GameState state, List<DeltaVStageInfo> stages = null)
         {
-            host.Assembly.VesselDeltaV.StageInfo = Host.Stages();
+            host.Plan("Mun", Host.Legs);
+            host.Assembly.VesselDeltaV.StageInfo = stages ?? Host.Stages();
             host.Send(state);
             host.SendDeltaV();
             host.Frames();
