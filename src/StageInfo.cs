@@ -434,6 +434,8 @@ namespace StageInfoMod
             // after every change.
             modState &= ~ModState.UIFound; // Find UI again on every game state change
             modState &= ~ModState.StackExpanded;
+            // A revert or a load can go back in game time, so the next Update refreshes at once.
+            lastUpdateUT = 0;
         }
 
         private void VesselStagingChanged(MessageCenterMessage mcm)
@@ -636,7 +638,7 @@ namespace StageInfoMod
         private void UpdateStackUI()
         {
             // The first two stack children are not stage cards.
-            if (stages.Count == 0 || stockUIStack?.transform.childCount < 2)
+            if (stages.Count == 0 || stockUIStack == null || stockUIStack.transform.childCount < 2)
                 return;
 
             // Iterate all staging steps [LaunchClamp/SRB-Jettison -- Fairing-Jettison -- <etc>] (eg. 4, 3, 2)
@@ -668,7 +670,7 @@ namespace StageInfoMod
                 }
 
                 // Expanded SubStage View
-                if (modState.HasFlag(ModState.InOAB) || stage.Num != 1)
+                if (modState.HasFlag(ModState.InOAB) || stage?.Num != 1)
                 {
                     if (stgInfoKSP != null)
                     {
@@ -680,7 +682,7 @@ namespace StageInfoMod
                             stgInfoKSP.transform.parent.parent.gameObject.SetActive(true);
                         }
 
-                        var showCelTWR = !stage.IsEmpty() && stockUIToggle.isOn;
+                        var showCelTWR = stage != null && !stage.IsEmpty() && stockUIToggle.isOn;
                         // More than two children means the arrow buttons were already added, so
                         // only the text and visibility are refreshed.
                         if (stgInfoKSP.transform.childCount > 2)
@@ -743,7 +745,7 @@ namespace StageInfoMod
             // A corrected total over non-empty stages, using the same per-stage choice as the
             // cards.
             if (deltaVTotal != null && stages.Count > 0)
-                deltaVTotal.text = string.Format("{0:N0} m/s", stages.Where(s => !s.IsEmpty()).Select(s => !modState.HasFlag(ModState.InOAB) && s.Num == 1 ? s.Info.DeltaVActual : (s.IsAtmo() ? s.GetDVAlt() : s.Info.DeltaVinVac)).Aggregate((a, b) => a + b));
+                deltaVTotal.text = string.Format("{0:N0} m/s", stages.Where(s => !s.IsEmpty()).Select(s => !modState.HasFlag(ModState.InOAB) && s.Num == 1 ? s.Info.DeltaVActual : (s.IsAtmo() ? s.GetDVAlt() : s.Info.DeltaVinVac)).Sum());
 
             // The builder's cards show the trip plan, also when the expand toggle redraws
             if (modState.HasFlag(ModState.InOAB))

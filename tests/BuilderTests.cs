@@ -30,6 +30,15 @@ namespace StageInfoMod.Tests
             host.SendDeltaV();
             host.Frames();
             Assert.Equal("<color=#E0A400>578</color> (1m 20s)", host.Builder.DeltaV(1));
+
+            // A calculation before the builder's HUD is there, then one after it
+            host.Send(GameState.VehicleAssemblyBuilder);
+            host.Builder.Root.SetActive(false);
+            host.SendDeltaV();
+            host.Frames();
+            host.Builder.Root.SetActive(true);
+            Enter(GameState.VehicleAssemblyBuilder);
+            Assert.Equal("<color=#E0A400>1,903</color> (1m 40s)", host.Builder.DeltaV(1));
         }
 
         [Fact]

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using Example;
 using KSP.Game;
+using KSP.Sim.DeltaV;
 using Xunit;
 
 namespace StageInfoMod.Tests
@@ -26,6 +28,23 @@ namespace StageInfoMod.Tests
             host.Vessel.VesselDeltaV.StageInfo[0].DeltaVActual = 900.0;
             host.Frames();
             Assert.Equal("1,500 (1m 40s)", host.Flight.DeltaV(1));
+
+            // A revert goes back in game time, to a fresh vessel
+            host.Game.UniverseModel.UniversalTime = 1.0;
+            Enter(GameState.FlightView);
+            Assert.Equal("2,107 (1m 40s)", host.Flight.DeltaV(1));
+        }
+
+        [Fact]
+        public void Cards_without_a_stage_or_fuel_stay_blank()
+        {
+            // The stack has a card more than the vessel has stages
+            Enter(GameState.FlightView, Host.Stages().GetRange(0, 2));
+            Assert.Equal("", host.Flight.DeltaV(3));
+
+            // Every stage has burnt its fuel
+            Enter(GameState.FlightView, new List<DeltaVStageInfo> { new DeltaVStageInfo(4.1, 4.1) });
+            Assert.Equal("0 m/s", host.Flight.Total.text);
         }
 
         [Fact]
