@@ -220,12 +220,12 @@ namespace StageInfoMod
             /// <summary>
             /// Aggregate without a seed throws when no engine is active in the stage.
             /// </summary>
-            public float GetThrustAlt() { return Info.EnginesActiveInStage.Select(e => e.Engine.MaxThrustOutputAtm(false, true, Cel.GetPressure(altitude) / 101.325, 310.0, 1.225000023841858, 0)).Aggregate((a, b) => a + b); }
+            public float GetThrustAlt() { return Info.EnginesActiveInStage.Select(e => e.Engine.MaxThrustOutputAtm(false, true, Cel.GetPressure(altitude) / 101.325, 310.0, 1.225f, 0)).Aggregate((a, b) => a + b); }
             public double GetISPAlt()
             {
                 var totalFlow = 0f;
                 foreach (var engine in Info.EnginesActiveInStage)
-                    totalFlow += engine.Engine.MaxThrustOutputAtm(false, true, Cel.GetPressure(altitude) / 101.325, 310.0, 1.225000023841858, 0) / engine.Engine.currentEngineModeData.atmosphereCurve.Evaluate((float)Cel.GetPressure(altitude) / 101.325f);
+                    totalFlow += engine.Engine.MaxThrustOutputAtm(false, true, Cel.GetPressure(altitude) / 101.325, 310.0, 1.225f, 0) / engine.Engine.currentEngineModeData.atmosphereCurve.Evaluate((float)Cel.GetPressure(altitude) / 101.325f);
                 // Effective Isp is total thrust over total flow. For example, 100 kN at 300 s plus
                 // 100 kN at 200 s gives about 240 s, not 250. Zero active engines makes this 0/0.
                 return GetThrustAlt() / totalFlow;
