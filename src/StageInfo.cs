@@ -298,7 +298,7 @@ namespace StageInfoMod
         private double lastUpdateUT = 0f;
 
          // KSP2's Game Instance
-        private static KSP.Game.GameInstance game;
+        private static GameInstance game;
         // StageInfo Mod State
         private static ModState modState = ModState.None;
         // Valid Game States to show Stage Info
@@ -402,15 +402,15 @@ namespace StageInfoMod
 
         private void TryInitialize()
         {
-            if (KSP.Game.GameManager.Instance?.Game?.Messages == null)
+            if (GameManager.Instance?.Game?.Messages == null)
             {
                 return;
             }
 
-            game = KSP.Game.GameManager.Instance.Game;
+            game = GameManager.Instance.Game;
 
-            KSP.Game.GameManager.Instance.Game.Messages.Subscribe<GameStateChangedMessage>(GameStateChanged);
-            KSP.Game.GameManager.Instance.Game.Messages.Subscribe<VesselDeltaVCalculationMessage>(VesselStagingChanged);
+            GameManager.Instance.Game.Messages.Subscribe<GameStateChangedMessage>(GameStateChanged);
+            GameManager.Instance.Game.Messages.Subscribe<VesselDeltaVCalculationMessage>(VesselStagingChanged);
 
             modState |= ModState.Initialized;
         }
