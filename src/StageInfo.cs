@@ -295,7 +295,7 @@ namespace StageInfoMod
         private ConfigEntry<double> updateInterval;
         static private ConfigEntry<float> twrThresholdGreen;
         static private ConfigEntry<float> twrThresholdRed;
-        private double lastUpdateUT = 0f;
+        private double lastUpdateUT = 0.0;
 
          // KSP2's Game Instance
         private static GameInstance game;
@@ -490,7 +490,7 @@ namespace StageInfoMod
                 return;
 
             // If malformed vessel, skip
-            var message = ((VesselDeltaVCalculationMessage)mcm);
+            var message = (VesselDeltaVCalculationMessage)mcm;
             // Only launch-assembly vessels in the builder are processed.
             if (message.DeltaVComponent.Ship == null || !message.DeltaVComponent.Ship.IsLaunchAssembly())
             {
